@@ -1,0 +1,36 @@
+/*
+ * Starts the app on the login page wrapped in a navigation page. The start, sleep and resume hooks
+ * have no code, so lifecycle changes do nothing here.
+ */
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace XamarinForms.LocationService
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            InitializeComponent();
+
+            MainPage = new NavigationPage(new Login());
+
+
+        }
+
+        protected override void OnStart()
+        {
+          
+        }
+
+        protected override void OnSleep()
+        {
+       
+        }
+
+        protected override void OnResume()
+        {
+           
+        }
+    }
+}
