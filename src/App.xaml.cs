@@ -9,6 +9,11 @@ namespace XamarinForms.LocationService
 {
     public partial class App : Application
     {
+        // The portal's two hosts; every post goes to these, so the phone stand-in can point them
+        // at the portal stand-in.
+        public static string LoginHost = "https://www.valletorbizsys.example";
+        public static string ScanHost = "https://www.scanhost.example";
+
         public App()
         {
             InitializeComponent();

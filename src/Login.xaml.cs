@@ -77,11 +77,11 @@ namespace XamarinForms.LocationService
 
                 var http = new HttpClient
                 {
-                    BaseAddress = new Uri("https://www.valletorbizsys.example"),
+                    BaseAddress = new Uri(App.LoginHost),
                 };
 
 
-                HttpResponseMessage response = await http.PostAsync("https://www.valletorbizsys.example/unity/php/query_login.php", formContent);
+                HttpResponseMessage response = await http.PostAsync(App.LoginHost + "/unity/php/query_login.php", formContent);
                 // The reply text must exactly equal one of the checked strings; any other text
                 // matches neither branch and shows nothing.
                 string res = response.Content.ReadAsStringAsync().Result;

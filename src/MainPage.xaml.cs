@@ -55,8 +55,9 @@ namespace XamarinForms.LocationService
             // The items are the strings built in checkScanListItem, so ToString gives the branch
             // text exactly as the server sent it.
             selectedBank = e.Item.ToString();
+            // "History" (true) only selects the branch; "Scan Barcode" (false) opens the scanner.
             bool answer = await DisplayAlert("Selected Branch", "Would u like to delete this item?", "History", "Scan Barcode");
-            if (answer)
+            if (!answer)
             {
                 // In continuous mode the scanner waits 3000 ms between results, so a code held in
                 // view is not read again within that time.
@@ -88,6 +89,21 @@ namespace XamarinForms.LocationService
         private async void OnScannedItemTapped(object sender, ItemTappedEventArgs e)
         {
             bool answer = await DisplayAlert("Question?", "Would u like to delete this item?", "Yes", "No");
+            if (answer)
+            {
+                try
+                {
+                    // Only the first row with the tapped code in the selected branch is deleted.
+                    var connection = new SQLiteConnection(databasePath, true);
+                    var barcode = e.Item.ToString();
+                    connection.Delete(connection.Table<BarcodeScannedItems>().First(c => c.bankName == selectedBank && c.barcodeScanned == barcode));
+                    readDatabase(selectedBank);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
         }
 
         private async void OnToggledAttendance(object sender, ToggledEventArgs e)
@@ -145,8 +161,8 @@ namespace XamarinForms.LocationService
                     new KeyValuePair<string, string>("username", username)
                 });
 
-                var httpClient = new HttpClient { BaseAddress = new Uri("https://www.scanhost.example") };
-                var response = await httpClient.PostAsync("https://www.scanhost.example/unity/php/query_bankList.php", content);
+                var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
+                var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_bankList.php", content);
                 // Brackets are removed and the rest is split on commas. For example, "[A,B]"
                 // becomes "A,B" and then the items "A" and "B". Quotes or spaces are kept as they
                 // are. An empty reply yields one empty item.
@@ -199,9 +215,9 @@ namespace XamarinForms.LocationService
                     new KeyValuePair<string, string>("status", status)
                 });
 
-                var httpClient = new HttpClient { BaseAddress = new Uri("https://www.scanhost.example") };
+                var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
                 // The reply is never read, so only exceptions show up, and only in the log.
-                var response = await httpClient.PostAsync("https://www.scanhost.example/unity/php/query_attendance.php", content);
+                var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_attendance.php", content);
             }catch(Exception e)
             {
                 Console.WriteLine(e);
@@ -327,8 +343,8 @@ namespace XamarinForms.LocationService
                     new KeyValuePair<string, string>("scanneditems", scannedItems)
                 });
 
-                var httpClient = new HttpClient { BaseAddress = new Uri("https://www.scanhost.example") };
-                var response = await httpClient.PostAsync("https://www.scanhost.example/unity/php/query_riderScanItems_Xam.php", content);
+                var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
+                var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_riderScanItems_Xam.php", content);
             }catch (Exception delt)
             {
                 Console.WriteLine(delt);
@@ -359,8 +375,8 @@ namespace XamarinForms.LocationService
                         new KeyValuePair<string, string>("ridermessage", result)
                     });
 
-                    var httpClient = new HttpClient { BaseAddress = new Uri("https://www.scanhost.example") };
-                    var response = await httpClient.PostAsync("https://www.scanhost.example/unity/php/query_messages.php", content);
+                    var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
+                    var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_messages.php", content);
                     var responseString = response.Content.ReadAsStringAsync().Result;
                     // Only the exact reply "message_sent" shows the confirmation. Any other reply
                     // shows nothing.
