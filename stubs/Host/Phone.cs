@@ -93,7 +93,11 @@ namespace Host
                     Find<Entry>(e => e.Placeholder == words[0]).Text = words.Length > 1 ? words[1] : "";
                     break;
                 case "press":
-                    Find<Button>(b => b.Text == rest).SendClicked();
+                    var tool = shownPage.ToolbarItems.FirstOrDefault(t => t.Text == rest);
+                    if (tool != null)
+                        ((IMenuItemController)tool).Activate();
+                    else
+                        Find<Button>(b => b.Text == rest).SendClicked();
                     break;
                 case "switch":
                     Find<Switch>(s => true).IsToggled = rest == "on";
@@ -151,6 +155,8 @@ namespace Host
                 page.SendAppearing();
             }
             var screen = "== " + page.GetType().Name + " ==";
+            foreach (var tool in page.ToolbarItems)
+                screen += "\ntoolbar " + tool.Text;
             foreach (var element in page.Descendants())
             {
                 if (element is Entry entry)
