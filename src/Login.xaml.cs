@@ -104,6 +104,7 @@ namespace XamarinForms.LocationService
             catch (Exception error)
             {
                 Console.WriteLine(error);
+                await DisplayAlert("Oppss!", "Could not reach the server!", "Cancel");
             }
 
         }

@@ -33,7 +33,7 @@ namespace XamarinForms.LocationService
         /// </summary>
         private string selectedBank = "";
         /// <summary>
-        /// Every database method opens its own connection on this file in the personal documents
+        /// Every database method opens and closes its own connection on this file in the personal documents
         /// folder.
         /// </summary>
         string databasePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "barcode.db3");
@@ -56,7 +56,7 @@ namespace XamarinForms.LocationService
             // text exactly as the server sent it.
             selectedBank = e.Item.ToString();
             // "History" (true) only selects the branch; "Scan Barcode" (false) opens the scanner.
-            bool answer = await DisplayAlert("Selected Branch", "Would u like to delete this item?", "History", "Scan Barcode");
+            bool answer = await DisplayAlert("Selected Branch", "Would u like to see the history or scan a barcode?", "History", "Scan Barcode");
             if (!answer)
             {
                 // In continuous mode the scanner waits 3000 ms between results, so a code held in
@@ -81,8 +81,9 @@ namespace XamarinForms.LocationService
                         addDatabase(selectedBank, result.Text);
                     }
                 };
-                // The scanner is pushed as a modal page, and nothing in this class pops it.
-                await Navigation.PushModalAsync(scanPage);
+                // The scanner is pushed as a modal page in a navigation page, whose Done pops it.
+                scanPage.ToolbarItems.Add(new ToolbarItem("Done", null, async () => await Navigation.PopModalAsync()));
+                await Navigation.PushModalAsync(new NavigationPage(scanPage));
             }
         }
 
@@ -94,7 +95,7 @@ namespace XamarinForms.LocationService
                 try
                 {
                     // Only the first row with the tapped code in the selected branch is deleted.
-                    var connection = new SQLiteConnection(databasePath, true);
+                    using var connection = new SQLiteConnection(databasePath, true);
                     var barcode = e.Item.ToString();
                     connection.Delete(connection.Table<BarcodeScannedItems>().First(c => c.bankName == selectedBank && c.barcodeScanned == barcode));
                     readDatabase(selectedBank);
@@ -230,7 +231,7 @@ namespace XamarinForms.LocationService
         {
             try
             {
-                SQLiteConnection con = new SQLiteConnection(databasePath, true);
+                using SQLiteConnection con = new SQLiteConnection(databasePath, true);
 
                 // CreateTable creates the table if it is missing, so the first insert works on a
                 // new file.
@@ -260,7 +261,7 @@ namespace XamarinForms.LocationService
         {
             try
             {
-                SQLiteConnection con = new SQLiteConnection(databasePath, true);
+                using SQLiteConnection con = new SQLiteConnection(databasePath, true);
 
                 con.DeleteAll<BarcodeScannedItems>();
             }
@@ -300,7 +301,7 @@ namespace XamarinForms.LocationService
             try
             {
                 //Get data from a particular branch
-                var connection = new SQLiteConnection(databasePath, true);
+                using var connection = new SQLiteConnection(databasePath, true);
                 // The whole table is loaded, and rows are kept by exact, case‑sensitive branch
                 // equality.
                 var oldData = connection.Table<BarcodeScannedItems>().ToList();
@@ -327,7 +328,7 @@ namespace XamarinForms.LocationService
             {
                 var username = await SecureStorage.GetAsync("username");
 
-                var connection = new SQLiteConnection(databasePath, true);
+                using var connection = new SQLiteConnection(databasePath, true);
                 var oldData = connection.Table<BarcodeScannedItems>().ToList();
                 string scannedItems = "";
 
@@ -345,9 +346,11 @@ namespace XamarinForms.LocationService
 
                 var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
                 var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_riderScanItems_Xam.php", content);
+                response.EnsureSuccessStatusCode();
             }catch (Exception delt)
             {
                 Console.WriteLine(delt);
+                await DisplayAlert("Upload Failed", "Your scans were not saved!", "OK");
             }
         }
 
@@ -355,7 +358,7 @@ namespace XamarinForms.LocationService
         {
             // Only the texts "CALL" and "MESSAGE" are acted on. Any other choice, or dismissing
             // the sheet, does nothing.
-            string action = await DisplayActionSheet("SOS", "CALL", "MESSAGE", "CALL FOR HELP?");
+            string action = await DisplayActionSheet("SOS", "CANCEL", null, "CALL", "MESSAGE");
             if (action == "CALL")
             {
                 PhoneDialer.Open("+600300000000");
