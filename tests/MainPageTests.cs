@@ -68,12 +68,12 @@ namespace Tests
                 Photograph(Path.Combine(camera, "b.png"), "CODE-222");
                 Photograph(Path.Combine(camera, "c.png"), "7");
                 rider.Do("tap CIMB Bangsar");
-                rider.WaitFor("!! alert \"Selected Branch\"");
+                rider.WaitFor("!! alert \"Selected Branch\": Would u like to see the history or scan a barcode?");
                 rider.Do("answer Scan Barcode");
                 Assert.Equal("== ZXingScannerPage ==", rider.Page);
                 rider.WaitFor("!! alert \"Scanned Barcode\": 7");
                 Assert.Contains("!! alert \"Scanned Barcode\": CODE-222", rider.Screen);
-                rider.Do("back");
+                rider.Do("press Done");
                 Assert.Equal("== MainPage ==", rider.Page);
                 Assert.Equal(new[] { "CIMB Bangsar-CODE-111", "CIMB Bangsar-CODE-222" }, rider.Rows());
             }
@@ -113,6 +113,8 @@ namespace Tests
                 rider.WaitFor("list: [222]\nbutton Home");
                 rider.Do("tap Maybank Jalan Ipoh", "answer History");
                 rider.WaitFor("list: [111]\nbutton Home");
+                rider.Do("wait 5");
+                Assert.Equal(0, rider.OpenDatabaseFiles());
             }
         }
 
@@ -142,6 +144,9 @@ namespace Tests
                 rider.Do("press Save");
                 rider.WaitFor("portal: scanned items alice: Maybank Jalan Ipoh-111,CIMB Bangsar-222,");
                 Assert.Equal(2, rider.Rows().Count);
+                rider.Portal.Dispose();
+                rider.Do("press Save");
+                rider.WaitFor("!! alert \"Upload Failed\"");
             }
         }
 
@@ -150,6 +155,8 @@ namespace Tests
         {
             using (var rider = Rider.SignedIn("alice"))
             {
+                rider.Do("press SOS", "cancel");
+                Assert.DoesNotContain("dialling", rider.Screen);
                 rider.Do("press SOS", "answer CALL");
                 rider.WaitFor("dialling +600300000000");
             }

@@ -96,6 +96,10 @@ namespace Tests
             }
         }
 
+        /// <summary>How many files this process holds open on the app's SQLite file.</summary>
+        public int OpenDatabaseFiles() =>
+            Directory.GetFileSystemEntries("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget?.EndsWith("barcode.db3") == true);
+
         public void Dispose()
         {
             phone.Dispose();
