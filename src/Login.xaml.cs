@@ -33,20 +33,20 @@ namespace XamarinForms.LocationService
         {
             try
             {
-                string oauthToken = await SecureStorage.GetAsync("username");
-                if (oauthToken == "" || oauthToken == null)
+                string username = await SecureStorage.GetAsync("username");
+                if (username == "" || username == null)
                 {
                     await DisplayAlert("GPS Disclosure", "This app collects location data to provide GPS information to the Valletor Admin portal even when the app is closed or not in use.", "ACCEPT");
                 }
 
                 // These run on every launch, for new and returning users alike, before the
                 // stored-name check.
-                var camstatus = await Permissions.RequestAsync<Permissions.Camera>();
-                var locstatus = await Permissions.RequestAsync<Permissions.LocationAlways>();
+                await Permissions.RequestAsync<Permissions.Camera>();
+                await Permissions.RequestAsync<Permissions.LocationAlways>();
 
-                if (oauthToken != null)
+                if (username != null)
                 {
-                    await DisplayAlert("Welcome!", "Welcome back " + oauthToken, "Continue");
+                    await DisplayAlert("Welcome!", "Welcome back " + username, "Continue");
                     // Replacing Application.Current.MainPage, not pushing a page, drops the
                     // navigation stack, so Back cannot return to login.
                     Application.Current.MainPage = new MainPage();
@@ -61,7 +61,7 @@ namespace XamarinForms.LocationService
         }
         async void BtnLogin(object sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(Username.Text) || (string.IsNullOrEmpty(Password.Text)))
+            if (string.IsNullOrEmpty(Username.Text) || string.IsNullOrEmpty(Password.Text))
             {
                 await DisplayAlert("Error", "Please key In all the details", "Cancel");
                 return;
