@@ -43,7 +43,7 @@ namespace XamarinForms.LocationService
             // This must run first so that ListView_BankName, ListView_ScanItmes and locationSwitch
             // exist before the async loaders and the timer assign to them.
             InitializeComponent();
-            checkScanListItem(); 
+            checkBankList(); 
             checkLocationToggle();
             // Passing true makes the timer callback keep returning true, so the refresh repeats
             // for as long as the app runs.
@@ -52,7 +52,7 @@ namespace XamarinForms.LocationService
 
         private async void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
-            // The items are the strings built in checkScanListItem, so ToString gives the branch
+            // The items are the strings built in checkBankList, so ToString gives the branch
             // text exactly as the server sent it.
             selectedBank = e.Item.ToString();
             // "History" (true) only selects the branch; "Scan Barcode" (false) opens the scanner.
@@ -151,7 +151,7 @@ namespace XamarinForms.LocationService
             }
         }
 
-        private async void checkScanListItem()
+        private async void checkBankList()
         {
             try
             {
@@ -171,12 +171,12 @@ namespace XamarinForms.LocationService
 
                 Char delimiter = ',';
                 String[] substrings = responseString.Split(delimiter);
-                ObservableCollection<string> trackedObject = new ObservableCollection<string>();
+                ObservableCollection<string> bankNames = new ObservableCollection<string>();
                 foreach (var substring in substrings)
                 {
-                    trackedObject.Add(substring);
+                    bankNames.Add(substring);
                 }
-                ListView_BankName.ItemsSource = trackedObject;
+                ListView_BankName.ItemsSource = bankNames;
             }
             catch (Exception e)
             {
@@ -270,14 +270,14 @@ namespace XamarinForms.LocationService
                 Console.WriteLine(e);
             }
         }
-        public void RunTimer(bool value)
+        public void RunTimer(bool repeat)
         {
             // Device.StartTimer reschedules while the callback returns true. Each call captures
-            // its own value, so RunTimer(false) runs one tick and stops without affecting a
+            // its own repeat flag, so RunTimer(false) runs one tick and stops without affecting a
             // running true timer.
             Device.StartTimer(new TimeSpan(0, 0, 2), () =>
             {
-                if (value)
+                if (repeat)
                 {
                     if (selectedBank.Length > 1)
                     {
@@ -304,15 +304,15 @@ namespace XamarinForms.LocationService
                 using var connection = new SQLiteConnection(databasePath, true);
                 // The whole table is loaded, and rows are kept by exact, case‑sensitive branch
                 // equality.
-                var oldData = connection.Table<BarcodeScannedItems>().ToList();
-                ObservableCollection<String> trackedObject = new ObservableCollection<String>();
+                var storedItems = connection.Table<BarcodeScannedItems>().ToList();
+                ObservableCollection<String> barcodes = new ObservableCollection<String>();
 
-                for (int i = 0; i < oldData.Count; i++)
+                for (int i = 0; i < storedItems.Count; i++)
                 {
-                    if (oldData[i].bankName == bankName)
-                        trackedObject.Add(oldData[i].barcodeScanned);
+                    if (storedItems[i].bankName == bankName)
+                        barcodes.Add(storedItems[i].barcodeScanned);
                 }
-                ListView_ScanItmes.ItemsSource = trackedObject;
+                ListView_ScanItmes.ItemsSource = barcodes;
 
             }
             catch (Exception e)
@@ -329,14 +329,14 @@ namespace XamarinForms.LocationService
                 var username = await SecureStorage.GetAsync("username");
 
                 using var connection = new SQLiteConnection(databasePath, true);
-                var oldData = connection.Table<BarcodeScannedItems>().ToList();
+                var storedItems = connection.Table<BarcodeScannedItems>().ToList();
                 string scannedItems = "";
 
-                for (int i = 0; i < oldData.Count; i++)
+                for (int i = 0; i < storedItems.Count; i++)
                 {
                     // Rows (A,111) and (B,222) produce "A-111,B-222,", which ends with a comma.
                     // Rows stay in the table after upload.
-                    scannedItems += oldData[i].bankName + "-" + oldData[i].barcodeScanned + ",";
+                    scannedItems += storedItems[i].bankName + "-" + storedItems[i].barcodeScanned + ",";
                 }
                 var content = new FormUrlEncodedContent(new[]
                 {
@@ -347,9 +347,9 @@ namespace XamarinForms.LocationService
                 var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
                 var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_riderScanItems_Xam.php", content);
                 response.EnsureSuccessStatusCode();
-            }catch (Exception delt)
+            }catch (Exception ex)
             {
-                Console.WriteLine(delt);
+                Console.WriteLine(ex);
                 await DisplayAlert("Upload Failed", "Your scans were not saved!", "OK");
             }
         }
