@@ -169,8 +169,7 @@ namespace XamarinForms.LocationService
                 // are. An empty reply yields one empty item.
                 var responseString = response.Content.ReadAsStringAsync().Result.Replace("[", "").Replace("]", "");
 
-                Char delimiter = ',';
-                String[] substrings = responseString.Split(delimiter);
+                String[] substrings = responseString.Split(',');
                 ObservableCollection<string> bankNames = new ObservableCollection<string>();
                 foreach (var substring in substrings)
                 {
@@ -218,7 +217,7 @@ namespace XamarinForms.LocationService
 
                 var httpClient = new HttpClient { BaseAddress = new Uri(App.ScanHost) };
                 // The reply is never read, so only exceptions show up, and only in the log.
-                var response = await httpClient.PostAsync(App.ScanHost + "/unity/php/query_attendance.php", content);
+                await httpClient.PostAsync(App.ScanHost + "/unity/php/query_attendance.php", content);
             }catch(Exception e)
             {
                 Console.WriteLine(e);
